@@ -1,0 +1,7 @@
+namespace Norvilin.Robobase.Component
+{
+    public interface IRecorderRpcClient
+    {
+        void CurrentFrameChanged( SummeryFrame summeryFrame);
+    }
+}

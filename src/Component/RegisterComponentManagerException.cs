@@ -1,0 +1,11 @@
+using System;
+
+namespace Norvilin.Robobase.Component
+{
+    public class RegisterComponentManagerException : Exception
+    {
+        public RegisterComponentManagerException(string message) : base(message)
+        {
+        }
+    }
+}

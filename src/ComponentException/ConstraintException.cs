@@ -1,0 +1,11 @@
+using System;
+
+namespace Norvilin.Robobase.ComponentException
+{
+    public class ConstraintException : Exception
+    {
+        public ConstraintException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Norvilin.Robobase
+{
+    public class TestExecption:Exception
+    {
+        public TestExecption()
+        { }
+    }
+}

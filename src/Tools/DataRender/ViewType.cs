@@ -1,0 +1,8 @@
+namespace Norvilin.Robobase.Tools.DataRender
+{
+    public enum ViewType
+    {
+        World,
+        Chart,
+    }
+}

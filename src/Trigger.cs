@@ -1,0 +1,2 @@
+using System;
+namespace Norvilin.Robobase { [Serializable] public class Trigger { } }
