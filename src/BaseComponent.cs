@@ -527,7 +527,7 @@ namespace Norvilin.Robobase
 
         private bool CheckConstraint(Constraint constraint)
         {
-            if (constraint.Type == ConstraintType.Property)
+            if (constraint.Type == ConstraintType.Component)
             {
                 var property = GetProperty(constraint.PropertyName);
                 if (constraint.Required && property == null)

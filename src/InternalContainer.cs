@@ -120,6 +120,16 @@ namespace Norvilin.Robobase
             get { return new ReadOnlyDictionary<string, object>(_property); }
         }
 
+        public void ClearReferenceProperty()
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public void AddReferenceValue(string key, object value)
+        {
+            throw new System.NotImplementedException();
+        }
+
         public void Clear()
         {
             lock(_lock)

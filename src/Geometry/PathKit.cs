@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using Utils;
 
 namespace Norvilin.Robobase.Geometry
 {

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using System.Runtime.CompilerServices;
 using System.Numerics;
-using Utils;
 using Norvilin.Robobase.Geometry;
 
 namespace Norvilin.Robobase.Geometry

@@ -1,0 +1,6 @@
+namespace Norvilin.Robobase
+{
+    public interface IStamp<T>
+    {
+    }
+}
