@@ -397,7 +397,7 @@ namespace Norvilin.Robobase
                     }
                     catch (Exception e)
                     {
-                        HandleExecption(e);
+                        HandleExecuteExecption(e);
                     }
                 }
                 finally

@@ -320,7 +320,7 @@ namespace Norvilin.Robobase
             try
             {
                 var bytes = File.ReadAllBytes(fileName);
-                _internalContainer = Serializer.BinraryDeserializeObject<InternalContainer>(bytes);
+                Serializer.BinraryDeserializeObject<InternalContainer>(bytes);
                 return Task.FromResult(true);
             }
             catch (Exception e)

@@ -39,7 +39,7 @@ namespace Norvilin.Robobase
         /// <summary>
         /// 写入完成后的回调.
         /// </summary>
-        [NonSerialized]
+        [Newtonsoft.Json.JsonIgnore]
         public Action<string> WriteAsyncCallback;
 
         [NonSerialized]

@@ -41,7 +41,7 @@ namespace Norvilin.Robobase
 
         public void AddReferenceValue(string key, object value)
         {
-            _referenceProperties.Add(key, value);
+            _referenceProperties[key] = value;
         }
 
         public void SetProperty(string key, object value)
