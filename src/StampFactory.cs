@@ -19,7 +19,7 @@ namespace Norvilin.Robobase
             return res;
         }
 
-        public static object MakeByType(object data, Type type)
+        public static dynamic MakeByType(object data, Type type)
         {
             var cData = Convert.ChangeType(data, type);
             dynamic res = Make((dynamic) cData);

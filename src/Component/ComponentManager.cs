@@ -21,6 +21,7 @@ namespace Norvilin.Robobase.Component
   public class ComponentManager : IRecorderRpc
   {
     public string RobotId { get; set; }
+    public IPAddress BroadcastAddress { get; set; } = IPAddress.Broadcast;
     private static readonly Lazy<ComponentManager> instance = new Lazy<ComponentManager>(() => new ComponentManager());
     private CancellationTokenSource _playCts;
     private const long FlushTimeout = 300;
@@ -71,7 +72,7 @@ namespace Norvilin.Robobase.Component
       _broadcastTask = Task.Run(async () =>
       {
         var buff = System.Text.Encoding.ASCII.GetBytes(RobotId);
-        await _broadcastClient.SendAsync(buff, buff.Length, new IPEndPoint(IPAddress.Broadcast, BroadcastPort));
+        await _broadcastClient.SendAsync(buff, buff.Length, new IPEndPoint(BroadcastAddress, BroadcastPort));
         await Task.Delay(TimeSpan.FromSeconds(2));
       });
 
@@ -185,6 +186,10 @@ namespace Norvilin.Robobase.Component
             _recordPorts.Add(info, (port, (BasePort)newRecordPort));
           }
         }
+      }
+      if (_recordPorts.Count == 0)
+      {
+        return;
       }
       if (_recordCts != null)
       {

@@ -35,7 +35,7 @@ namespace Hprose.RPC
                     {
                         return; // the listener was stopped
                     }
-                    _ = Task.Run(() => Serve(client));
+                    _ = Task.Factory.StartNew(() => Serve(client), TaskCreationOptions.LongRunning);
                 }
             });
             return this;
