@@ -328,7 +328,7 @@ namespace Norvilin.Robobase
         /// </summary>
         public static bool GreaterOrEqualDistance(double distance1, double distance2)
         {
-            return distance1 - distance2 >= DistanceEpsilon;
+            return distance1 - distance2 > -DistanceEpsilon;
         }
 
         /// <summary>

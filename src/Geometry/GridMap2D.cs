@@ -82,13 +82,11 @@ namespace Norvilin.Robobase.Geometry {
             Width = width;
             Height = height;
             WorldOrigin = worldOrigin ?? Pose2D.Zero;
-            // Cell counts round up so the grid covers the whole area. Resolution is then
-            // recomputed from Width, so that GridWidth cells span exactly Width. For example,
-            // width 10 at resolution 0.3 gives 34 columns and an effective resolution of 10 / 34 ≈
-            // 0.294. Height still uses the requested resolution when counting rows.
+            // Cell counts round up so the grid covers the whole area, and the requested resolution
+            // is kept for both axes. For example, width 10 at resolution 0.3 gives 34 columns.
             GridWidth = (int) Math.Ceiling(Width / resolution);
             GridHeight = (int) Math.Ceiling(Height / resolution);
-            Resolution = Width / (double) GridWidth;
+            Resolution = resolution;
             // The long cast keeps the cell count from overflowing int.
             GridDataLength = (long) GridWidth * GridHeight;
             // GridOrigin.X is the centre row and GridOrigin.Y the centre column. For 20 rows by 34

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Numerics;
 
 namespace Norvilin.Robobase.Geometry
@@ -160,12 +161,12 @@ namespace Norvilin.Robobase.Geometry
 
             if (r < 0)
             {
-                return (false, new Pose3D(posC, p1.Orientation));
+                return (false, new Pose3D(p1.Position, p1.Orientation));
             }
 
             if (r > 1)
             {
-                return (false, new Pose3D(posC, p2.Orientation));
+                return (false, new Pose3D(p2.Position, p2.Orientation));
             }
 
             // 差值计算方向
@@ -177,7 +178,13 @@ namespace Norvilin.Robobase.Geometry
 
         public static Pose3D[] Lerp(Pose3D[] path, double distance)
         {
-            return null;
+            var result = path.Take(1).ToList();
+            for (int i = 1; i < path.Length; i++)
+            {
+                result.AddRange(Pose3D.LerpByDistance(path[i - 1], path[i], distance).Skip(1));
+            }
+
+            return result.ToArray();
         }
     }
 }
