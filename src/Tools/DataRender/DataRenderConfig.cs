@@ -1,1 +1,1 @@
-namespace Norvilin.Robobase.Tools.DataRender { public static class DataRenderConfig { public static void Reset() => NextDataPort=8401; public static int InfoPort=8400; public static int NextDataPort=8401; } }
+namespace Norvilin.Robobase.Tools.DataRender { public static class DataRenderConfig { public static void Reset() => NextDataPort=8401; public static int InfoPort=8400; public static System.Net.IPAddress BroadcastAddress=System.Net.IPAddress.Broadcast; public static int NextDataPort=8401; } }
