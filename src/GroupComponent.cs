@@ -461,8 +461,8 @@ namespace Norvilin.Robobase
                 var group = item as GroupComponent;
                 if (group != null)
                 {
-                    var groupSplits = group.ToString().Split('\r').Select(x => "\t" + x);
-                    result += string.Join("\r", groupSplits.ToList());
+                    var groupSplits = group.ToString().TrimEnd('\r').Split('\r').Select(x => "\t" + x);
+                    result += string.Join("\r", groupSplits.ToList()) + "\r";
                 }
                 else
                 {
