@@ -142,6 +142,7 @@ namespace Norvilin.Robobase
         {
             ComponentManager.Instance.UnRegisterComponent(this);
 
+            _pause = false;
             _enableTokenSource.Cancel();
             try
             {
@@ -181,12 +182,12 @@ namespace Norvilin.Robobase
             try
             {
                 OnEnable();
-                _enable = true;
                 if (ComponentManager.Instance.RegisterComponent(this) == false)
                 {
                     throw new RegisterComponentManagerException("Component id " + Id +
                                                                 " is duplicate, Register to ComponentManager failed.");
                 }
+                _enable = true;
                 _taskLoop = Task.Factory.StartNew(() => LoopAsync(), _globalTokenSource.Token,
                     TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
@@ -470,7 +471,7 @@ namespace Norvilin.Robobase
 
                     Logger?.Error($"throw execption from :{GetType()}");
                     Logger?.Error(e);
-                    return false;
+                    return true;
                 });
             }
             else
@@ -642,7 +643,7 @@ namespace Norvilin.Robobase
             sb.Append(new string(' ', 8) ?? "");
             sb.Append($@"Enable:{_enable}" + "\r\n");
             sb.Append(new string(' ', 8) ?? "");
-            sb.Append($@"ExecuteCount:{ExecuteCount}");
+            sb.Append($@"ExecuteCount:{ExecuteCount}" + "\r\n");
             foreach (var port in _inputPorts)
             {
                 sb.Append(new string(' ', 8) ?? "");

@@ -91,8 +91,7 @@ namespace Norvilin.Robobase
         /// </summary>
         public bool RemoveProperty(string propertyName)
         {
-            _properties.Remove(propertyName);
-            return true;
+            return _properties.Remove(propertyName);
         }
 
         /// <summary>

@@ -32,11 +32,22 @@ namespace Norvilin.Robobase.Tests
             await a.Input.TestWriteAsync(StampFactory.Make(2));
             Assert.Equal(8, await Wait.Next(b.Output));
 
-            a.Throws = 1;
+            a.Throws = 2;
             await a.Input.TestWriteAsync(StampFactory.Make(3));
             await a.Input.TestWriteAsync(StampFactory.Make(4));
-            Assert.Equal(16, await Wait.Next(b.Output));
+            await a.Input.TestWriteAsync(StampFactory.Make(5));
+            Assert.Equal(20, await Wait.Next(b.Output));
             Assert.True(a.Enable);
+
+            a.Pause();
+            await Wait.Until(() => a.Status == ComponentStatus.Pause);
+            a.Enable = false;
+            await Task.Delay(300);
+            Assert.NotEqual(ComponentStatus.Pause, a.Status);
+            a.Enable = true;
+            await a.Input.TestWriteAsync(StampFactory.Make(1));
+            await a.Input.TestWriteAsync(StampFactory.Make(2));
+            Assert.Equal(new[] { 4, 8 }, new[] { await Wait.Next(b.Output), await Wait.Next(b.Output) });
 
             Assert.True(BasePort.Disconnect(a.Output, b.Input));
             await a.Input.TestWriteAsync(StampFactory.Make(5));
@@ -85,6 +96,7 @@ namespace Norvilin.Robobase.Tests
             Assert.Equal("how fast", component.GetPropertyDescription("Speed"));
             Assert.Equal(new[] { "Rate" }, component.GetPropertyNames());
             Assert.True(component.RemoveProperty("Rate"));
+            Assert.False(component.RemoveProperty("Rate"));
             Assert.False(component.IsPropertyExist("Rate"));
 
             Assert.Equal("加倍", component.GetDescription().NameInChinese);
@@ -105,7 +117,7 @@ namespace Norvilin.Robobase.Tests
             Assert.Contains("Enable:True", Kits.ShortStatus(components).Split('\n')[1]);
             Assert.StartsWith("Doubler", component.ToStatusStringShort());
             Assert.Contains("ID:" + component.Id, component.ToStatusString());
-            Assert.Contains("InputPort:" + component.Input.Id, component.ToStatusString());
+            Assert.Contains("\n        InputPort:" + component.Input.Id, component.ToStatusString());
             Kits.SetEnable(components, false, TestKit.Logger);
             Assert.Contains("Enable:False", component.ToStatusStringShort());
         }
@@ -190,8 +202,12 @@ namespace Norvilin.Robobase.Tests
             var twin = new Doubler { Id = component.Id };
             Assert.Throws<RegisterComponentManagerException>(() => twin.Enable = true);
             Assert.True(ComponentManager.Instance.IsComponentIdDuplicate(component.Id));
+            Assert.False(twin.Enable);
             component.Enable = false;
             Assert.DoesNotContain(ComponentManager.Instance.GetComponentsInfo(), x => x.Id == component.Id);
+            twin.Enable = true;
+            Assert.True(ComponentManager.Instance.IsComponentIdDuplicate(twin.Id));
+            twin.Enable = false;
         }
     }
 }

@@ -22,6 +22,7 @@ namespace Norvilin.Robobase.Tests
             if (Throws > 0)
             {
                 Throws--;
+                if (Throws > 0) Task.FromException(new InvalidOperationException("fails in a task")).Wait();
                 throw new InvalidOperationException("fails once");
             }
             await Output.WriteAsync(StampFactory.MakeWithMark(stamp.Data * 2, stamp.Mark), token);
