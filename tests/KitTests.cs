@@ -27,6 +27,16 @@ namespace Norvilin.Robobase.Tests
             Assert.False(await Time.WaitAsync(TimeSpan.FromMilliseconds(100), CancellationToken.None));
             Assert.InRange(watch.ElapsedMilliseconds, 90, 3000);
             Assert.True(await Time.WaitAsync(TimeSpan.FromSeconds(30), new CancellationTokenSource(50).Token));
+            var busy = Task.Run(async () =>
+            {
+                await Time.WaitAsync(TimeSpan.FromMilliseconds(50), CancellationToken.None);
+                Assert.True(Time.WaitAsync(TimeSpan.FromMilliseconds(100), CancellationToken.None).Wait(2000));
+                Thread.Sleep(600);
+            });
+            watch.Restart();
+            await Time.WaitAsync(TimeSpan.FromMilliseconds(300), CancellationToken.None);
+            Assert.InRange(watch.ElapsedMilliseconds, 290, 600);
+            await busy;
 
             Time.SimulateSpeed = 2;
             Time.UseSimulateTime = true;
