@@ -69,7 +69,6 @@ namespace Norvilin.Robobase.Tests
             await Wait.Until(() => !Manager.IsPlaying());
             Assert.Equal(new long[] { 0, 1, 2 }, played);
 
-            producer.Enable = true;
             Assert.True(Manager.LoadRecord(file));
             Manager.PlayPort(1, 1, 2, true, 20, info);
             await Wait.Until(() => played.Count >= 6);

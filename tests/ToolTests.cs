@@ -59,6 +59,22 @@ namespace Norvilin.Robobase.Tests
                 render.Enable = false;
             }
 
+            var refuser = new Doubler();
+            refuser.Constraints.Add(new Constraint { Type = ConstraintType.Component, PropertyName = "Speed", PropertyType = typeof(double) });
+            var other = new DataRender<string>(TestKit.Logger);
+            other.SetProperty("Info", info);
+            var refusing = new LogicContainer(TestKit.Nlogger);
+            await refusing.Add(new BaseComponent[] { other, refuser });
+            var busy = Enumerable.Range(0, 4 * Environment.ProcessorCount).Select(_ => Task.Factory.StartNew(() => Thread.Sleep(200), TaskCreationOptions.PreferFairness)).ToArray();
+            Thread.Sleep(20);
+            for (var i = 0; i < 5; i++)
+            {
+                Assert.False(await refusing.SetEnable(true));
+            }
+            await Task.WhenAll(busy);
+            await Task.Delay(300);
+            Assert.False(other.Enable);
+
             var container = new LogicContainer(TestKit.Nlogger);
             await container.Add(render);
             var file = Path.GetTempFileName();

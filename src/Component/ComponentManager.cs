@@ -32,6 +32,7 @@ namespace Norvilin.Robobase.Component
     private Task _broadcastTask;
 
     private List<BaseComponent> _components = new List<BaseComponent>();
+    private readonly Dictionary<string, BaseComponent> _playedComponents = new Dictionary<string, BaseComponent>();
     private readonly Dictionary<PortInfo, (BasePort, BasePort)> _recordPorts = new Dictionary<PortInfo, (BasePort, BasePort)>();
     private readonly Dictionary<PortInfo, BasePort> _playPorts = new Dictionary<PortInfo, BasePort>();
     private readonly Dictionary<Task, PortInfo> _waitToReadTasks = new Dictionary<Task, PortInfo>();
@@ -381,7 +382,7 @@ namespace Norvilin.Robobase.Component
       List<BaseComponent> componentsWhichPortsPlaying = new List<BaseComponent>();
       foreach (var info in infos)
       {
-        foreach (var component in _components)
+        foreach (var component in _components.Concat(_playedComponents.Values.Where(played => !IsComponentIdDuplicate(played.Id))))
         {
           if (component.Id == info.ComponentId)
           {
@@ -397,6 +398,7 @@ namespace Norvilin.Robobase.Component
         }
       }
       componentsWhichPortsPlaying.ForEach(component => component.Enable = false);
+      componentsWhichPortsPlaying.ForEach(component => _playedComponents[component.Id] = component);
       _playTask = PlayTaskAsync(_currentOpenFilePath, startFrameId, endFrameId, speed, repeat, repeatInterval);
     }
 
