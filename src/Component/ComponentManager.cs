@@ -397,8 +397,7 @@ namespace Norvilin.Robobase.Component
           }
         }
       }
-      componentsWhichPortsPlaying.ForEach(component => component.Enable = false);
-      componentsWhichPortsPlaying.ForEach(component => _playedComponents[component.Id] = component);
+      componentsWhichPortsPlaying.ForEach(component => { component.Enable = false; _playedComponents[component.Id] = component; });
       _playTask = PlayTaskAsync(_currentOpenFilePath, startFrameId, endFrameId, speed, repeat, repeatInterval);
     }
 
