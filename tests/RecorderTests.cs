@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -48,7 +49,27 @@ namespace Norvilin.Robobase.Tests
             var mistyped = new PortInfo { ComponentId = producer.Id, Name = "Outptu" };
             Assert.True(Task.Run(() => Manager.RecordPort(file + ".none", mistyped)).Wait(5000));
             Assert.False(File.Exists(file + ".none"));
+            Assert.Empty(producer.Output.ConnectedPorts);
             producer.Enable = false;
+
+            var first = new Doubler { Enable = true };
+            var second = new Doubler { Enable = true };
+            var (fileA, fileB) = (Path.GetTempFileName(), Path.GetTempFileName());
+            Manager.RecordPort(fileA, first.GetPortInfo(first.Output));
+            await first.Input.TestWriteAsync(StampFactory.Make(1));
+            await Task.Delay(300);
+            Manager.RecordPort(fileB, second.GetPortInfo(second.Output));
+            await first.Input.TestWriteAsync(StampFactory.Make(2));
+            await second.Input.TestWriteAsync(StampFactory.Make(3));
+            await Task.Delay(300);
+            await Manager.StopRecord();
+            Assert.True(Manager.LoadRecord(fileA));
+            Assert.Equal(new object[] { 2 }, Manager.GetSummeryFrames().Select(x => Manager.GetDataFrame(x).Data));
+            Assert.True(Manager.LoadRecord(fileB));
+            Assert.Equal(new object[] { 6 }, Manager.GetSummeryFrames().Select(x => Manager.GetDataFrame(x).Data));
+            Assert.Empty(first.Output.ConnectedPorts);
+            first.Enable = false;
+            second.Enable = false;
         }
 
         [Fact]
@@ -59,7 +80,9 @@ namespace Norvilin.Robobase.Tests
             BasePort.Connect(producer.Output, sink.Input);
             sink.Enable = true;
             var played = new ConcurrentQueue<long>();
-            Manager.SetCurrentFrameChanged(x => played.Enqueue(x.FrameId));
+            var clock = Stopwatch.StartNew();
+            var times = new ConcurrentQueue<long>();
+            Manager.SetCurrentFrameChanged(x => { played.Enqueue(x.FrameId); times.Enqueue(clock.ElapsedMilliseconds); });
 
             Assert.True(Manager.LoadRecord(file));
             Manager.PlayPort(0, -1, 1, false, 20, info);
@@ -68,13 +91,21 @@ namespace Norvilin.Robobase.Tests
             Assert.Equal(new[] { 4, 8, 12 }, new[] { await Wait.Next(sink.Output), await Wait.Next(sink.Output), await Wait.Next(sink.Output) });
             await Wait.Until(() => !Manager.IsPlaying());
             Assert.Equal(new long[] { 0, 1, 2 }, played);
+            var frames = Manager.GetSummeryFrames();
+            Assert.Equal(3, frames.Count);
+            Assert.Equal(2, Manager.GetDataFrame(frames[0]).Data);
 
-            Assert.True(Manager.LoadRecord(file));
             Manager.PlayPort(1, 1, 2, true, 20, info);
             await Wait.Until(() => played.Count >= 6);
             Assert.Equal(new long[] { 1, 1, 1 }, played.Skip(3).Take(3));
-            Manager.StopPlay();
+            Manager.PlayPort(0, -1, 0.1f, false, 20, info);
             await Wait.Until(() => !Manager.IsPlaying());
+            var count = played.Count;
+            await Task.Delay(200);
+            Assert.Equal(count, played.Count);
+            var span = frames[2].TimeStamp - frames[0].TimeStamp;
+            Assert.InRange(times.Last() - times.Reverse().ElementAt(2), span * 9, span * 12);
+            Manager.StopPlay();
 
             producer.Enable = true;
             Assert.True(Manager.LoadRecord(file));
@@ -99,6 +130,7 @@ namespace Norvilin.Robobase.Tests
                 {
                     Assert.True(datagram.Wait(5000));
                     Assert.Equal("robot-7", Encoding.ASCII.GetString(datagram.Result.Buffer));
+                    Assert.True(discovery.ReceiveAsync().Wait(5000));
 
                     var client = new Hprose.RPC.Client("tcp4://127.0.0.1:8299");
                     Assert.Equal("x", client.Invoke<string>("RpcTest", "x"));

@@ -17,6 +17,15 @@ using Xunit;
 
 namespace Norvilin.Robobase.Tests
 {
+    [Serializable]
+    public class Counted
+    {
+        public static int Made;
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void Done(System.Runtime.Serialization.StreamingContext context) => Made++;
+    }
+
     public class ToolTests
     {
         private static async Task<byte[]> Receive(UdpClient client)
@@ -91,6 +100,8 @@ namespace Norvilin.Robobase.Tests
             Assert.Equal(pose, bytes.BinraryDeserializeObject<Pose2D>());
             Assert.Equal(pose, Serializer.BinraryDeserializeObject(bytes, typeof(Pose2D)));
             Assert.Throws<InvalidOperationException>(() => Serializer.BinraryDeserializeObject(bytes, typeof(Pose3D)));
+            Assert.Throws<InvalidOperationException>(() => Serializer.BinraryDeserializeObject(Serializer.BinrarySerializeObject(new Counted()), typeof(Pose2D)));
+            Assert.Equal(0, Counted.Made);
 
             var text = Convert.ToBase64String(TestKit.GenerateRandomBytes(3000));
             var chunks = ObjectSpliter.Split(text);

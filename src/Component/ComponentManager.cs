@@ -70,11 +70,23 @@ namespace Norvilin.Robobase.Component
 
     public void StartRpcService()
     {
+      _broadcastClient.EnableBroadcast = true;
       _broadcastTask = Task.Run(async () =>
       {
         var buff = System.Text.Encoding.ASCII.GetBytes(RobotId);
-        await _broadcastClient.SendAsync(buff, buff.Length, new IPEndPoint(BroadcastAddress, BroadcastPort));
-        await Task.Delay(TimeSpan.FromSeconds(2));
+        do
+        {
+          try
+          {
+            await _broadcastClient.SendAsync(buff, buff.Length, new IPEndPoint(BroadcastAddress, BroadcastPort));
+          }
+          catch (Exception ex)
+          {
+            TestKit.Logger.Error(ex);
+          }
+          await Task.Delay(TimeSpan.FromSeconds(2));
+        }
+        while (_IsRpcServiceStarted);
       });
 
       _tcpServer = new TcpListener(IPAddress.Any, RpcPort);
@@ -208,6 +220,10 @@ namespace Norvilin.Robobase.Component
 
     private async Task RecordTaskAsync(string filePath)
     {
+      var recordCts = _recordCts;
+      var recordPorts = new Dictionary<PortInfo, (BasePort, BasePort)>(_recordPorts);
+      var waitToReadTasks = new Dictionary<Task, PortInfo>();
+      _recordPorts.Clear();
       var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
       var writer = new BinaryWriter(fileStream);
       var lastTime = Time.GetRealTimeInMilliSeconds();
@@ -216,17 +232,17 @@ namespace Norvilin.Robobase.Component
       {
         try
         {
-          _waitToReadTasks.Clear();
-          foreach (var port in _recordPorts)
+          waitToReadTasks.Clear();
+          foreach (var port in recordPorts)
           {
-            var task = ((dynamic)port.Value.Item2).WaitToReadAsync(_recordCts.Token);
-            _waitToReadTasks.Add(task, port.Key);
+            var task = ((dynamic)port.Value.Item2).WaitToReadAsync(recordCts.Token);
+            waitToReadTasks.Add(task, port.Key);
           }
-          var readyTask = await Task.WhenAny(_waitToReadTasks.Keys.ToArray());
-          var portInfo = _waitToReadTasks[readyTask];
-          _recordPorts.TryGetValue(portInfo, out var tuple);
+          var readyTask = await Task.WhenAny(waitToReadTasks.Keys.ToArray());
+          var portInfo = waitToReadTasks[readyTask];
+          recordPorts.TryGetValue(portInfo, out var tuple);
           dynamic readPort = tuple.Item2;
-          dynamic data = await readPort.ReadAsync(_recordCts.Token);
+          dynamic data = await readPort.ReadAsync(recordCts.Token);
 
           var writeFrame = new DataFrame();
           writeFrame.FrameId = frameId;
@@ -253,10 +269,13 @@ namespace Norvilin.Robobase.Component
           TestKit.Logger.Error(ex);
         }
       }
-      while (!_recordCts.IsCancellationRequested);
+      while (!recordCts.IsCancellationRequested);
       writer.Flush();
       fileStream.Close();
-      _recordPorts.Clear();
+      foreach (var port in recordPorts.Values)
+      {
+        BasePort.Disconnect(port.Item1, port.Item2);
+      }
       var fileInfo = new FileInfo(filePath);
 
       TestKit.Logger.Trace($"Record to {filePath} writeframe:{frameId} length:{fileInfo.Length}");
@@ -269,6 +288,7 @@ namespace Norvilin.Robobase.Component
         _playCts.Cancel();
       }
       _playCts = new CancellationTokenSource();
+      var playCts = _playCts;
 
       _isPlaying = true;
       long offsetTime = 0;
@@ -299,17 +319,18 @@ namespace Norvilin.Robobase.Component
         _isPlaying = false;
         return;
       }
-      ResetReadStream(filePath);
+      var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+      var reader = new BinaryReader(fileStream);
       do
       {
-        _fileStream.Seek(startFrame.FileOffset, SeekOrigin.Begin);
-        while (_fileStream.Position < _fileStream.Length)
+        fileStream.Seek(startFrame.FileOffset, SeekOrigin.Begin);
+        while (fileStream.Position < fileStream.Length)
         {
           try
           {
-            var offset = _fileStream.Position;
-            int dataSize = _reader.ReadInt32();
-            var buff = _reader.ReadBytes(dataSize);
+            var offset = fileStream.Position;
+            int dataSize = reader.ReadInt32();
+            var buff = reader.ReadBytes(dataSize);
             var frame = buff.BinraryDeserializeObject<DataFrame>();
             frame.FileOffset = offset;
 
@@ -322,14 +343,14 @@ namespace Norvilin.Robobase.Component
             var now = Time.GetTimeInMilliSeconds();
             if (frame.FrameId == startFrameId)
             {
-              offsetTime = now - frame.TimeStamp;
+              offsetTime = now - (long)(frame.TimeStamp / (double)speed);
             }
-            long realWaitTime = (frame.TimeStamp + offsetTime) - now;
+            long realWaitTime = ((long)(frame.TimeStamp / (double)speed) + offsetTime) - now;
             if (speed != 0 && realWaitTime > 0)
             {
-              await Task.Delay((int)(realWaitTime / speed), _playCts.Token);
+              await Task.Delay((int)realWaitTime, playCts.Token);
             }
-            ((dynamic)playPort).WriteAsync(StampFactory.MakeByType(frame.Data, frame.PortInfo.GetDataType()), _playCts.Token);
+            await ((dynamic)playPort).WriteAsync(StampFactory.MakeByType(frame.Data, frame.PortInfo.GetDataType()), playCts.Token);
 
             var summeryFrame = frame.GetSummeryFrame();
             var currentFrame = summeryFrame.FrameId;
@@ -364,16 +385,19 @@ namespace Norvilin.Robobase.Component
         }
         try
         {
-          await Task.Delay(repeatInterval, _playCts.Token);
+          await Task.Delay(repeatInterval, playCts.Token);
         }
         catch (OperationCanceledException)
         {
           break;
         }
       }
-      while (repeat && !_playCts.IsCancellationRequested);
-      _fileStream.Close();
-      _isPlaying = false;
+      while (repeat && !playCts.IsCancellationRequested);
+      fileStream.Close();
+      if (playCts == _playCts)
+      {
+        _isPlaying = false;
+      }
     }
 
     public void PlayPort(int startFrameId, int endFrameId, float speed, bool repeat, int repeatInterval, params PortInfo[] infos)

@@ -29,7 +29,7 @@ namespace Norvilin.Robobase.Component
 
         public override string ToString()
         {
-            return "Name:" + Name + " Type:" + GetDataType().Name;
+            return "Name:" + Name + " Type:" + GetDataType()?.Name;
         }
 
         public override bool Equals(object obj)
