@@ -54,6 +54,7 @@ namespace Norvilin.Robobase
         [NonSerialized] [JsonIgnore] private ComponentStatus _status;
 
         [NonSerialized] [JsonIgnore] private Task _taskLoop;
+        [NonSerialized] [JsonIgnore] private int _loopGeneration;
 
         [NonSerialized] [JsonIgnore] public Action<string, string> OnPortStatusChange;
 
@@ -188,8 +189,9 @@ namespace Norvilin.Robobase
                                                                 " is duplicate, Register to ComponentManager failed.");
                 }
                 _enable = true;
-                _taskLoop = Task.Factory.StartNew(() => LoopAsync(), _globalTokenSource.Token,
-                    TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                var generation = ++_loopGeneration;
+                _taskLoop = Task.Factory.StartNew(() => LoopAsync(generation), _globalTokenSource.Token,
+                    TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
             }
             catch (Exception e)
             {
@@ -211,7 +213,7 @@ namespace Norvilin.Robobase
         public void Pause()
         {
             _pause = true;
-            _pauseTokenSource.Cancel();
+            _pauseTokenSource?.Cancel();
         }
 
         public void Resume()
@@ -380,10 +382,10 @@ namespace Norvilin.Robobase
             }
         }
 
-        private async Task LoopAsync()
+        private async Task LoopAsync(int generation)
         {
             Status = ComponentStatus.ReadyExecute;
-            while (!_enableTokenSource.IsCancellationRequested)
+            while (!_enableTokenSource.IsCancellationRequested && generation == _loopGeneration)
             {
                 ExecuteBegin();
                 try
@@ -587,7 +589,7 @@ namespace Norvilin.Robobase
                     }
                 }
 
-                return true;
+                return constraint.AllPort || !constraint.Required;
             }
         }
 
@@ -750,7 +752,7 @@ namespace Norvilin.Robobase
             var groups = GetType()
                 .GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Where(field =>
                     field.FieldType.IsGenericType &&
-                    field.FieldType.GetGenericTypeDefinition() == typeof(OutputPort<>) &&
+                    field.FieldType.GetGenericTypeDefinition() == typeof(OutputPort<>) && field.Name != "OutputEvent" &&
                     field.FieldType.GetGenericArguments()[0].IsGenericType &&
                     field.FieldType.GetGenericArguments()[0].GetGenericTypeDefinition() == typeof(Stamp<>)
                 ).GroupBy(field => { return field.FieldType.GetGenericArguments()[0].GetGenericArguments()[0]; }

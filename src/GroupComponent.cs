@@ -332,8 +332,9 @@ namespace Norvilin.Robobase
                 {
                     component.Enable = false;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    this.Logger.Error(e);
                     success = false;
                 }
             }

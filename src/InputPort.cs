@@ -105,6 +105,7 @@ namespace Norvilin.Robobase
         /// <returns>结果值.</returns>
         public T Read()
         {
+            this._waitToReadTask = null;
             if (this._channel.Reader.TryRead(out T result))
             {
                 return result;

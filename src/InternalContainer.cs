@@ -60,8 +60,7 @@ namespace Norvilin.Robobase
         {
             lock(_lock)
             {
-                _property.Remove(propertyName);
-                return true;
+                return _property.Remove(propertyName);
             }
         }
 
@@ -69,7 +68,7 @@ namespace Norvilin.Robobase
         {
             lock(_lock)
             {
-                if (_property.TryGetValue(oldName, out var value))
+                if (!_property.ContainsKey(newName) && _property.TryGetValue(oldName, out var value))
                 {
                     _property.Remove(oldName);
                     _property.Add(newName, value);
@@ -81,7 +80,10 @@ namespace Norvilin.Robobase
 
         public List<string> GetPropertyNames()
         {
-            return new List<string>(_property.Keys);
+            lock(_lock)
+            {
+                return new List<string>(_property.Keys);
+            }
         }
 
         public string GetPropertyDescription(string propertyName)

@@ -183,6 +183,8 @@ namespace Norvilin.Robobase
                     }
                     if (Client != null)
                     {
+                        component.StatusCallback -= OnComponentStatusChange;
+                        component.OnPortStatusChange -= OnPortStatusChange;
                         component.StatusCallback += OnComponentStatusChange;
                         component.OnPortStatusChange += OnPortStatusChange;
                     }
@@ -797,6 +799,7 @@ namespace Norvilin.Robobase
 
                         var costs = new List<(string, float)>();
                         float sum = 0;
+                        lock (_lock)
                         foreach (var com in _internalContainer.components)
                         {
                             if (com.CpuCost > 0)

@@ -152,6 +152,7 @@ namespace Norvilin.Robobase
 
         public T TestRead()
         {
+            this._testWaitToReadTask = null;
             if (this._testChannel.Reader.TryRead(out T result))
             {
                 return result;

@@ -101,7 +101,7 @@ namespace Norvilin.Robobase
         /// <param name="newName">新属性名称</param>
         public bool RenameProperty(string oldName, string newName)
         {
-            if (_properties.TryGetValue(oldName, out var pro))
+            if (!_properties.ContainsKey(newName) && _properties.TryGetValue(oldName, out var pro))
             {
                 _properties.Remove(oldName);
                 _properties.Add(newName, pro);

@@ -26,7 +26,7 @@ namespace Norvilin.Robobase
             {
                 var hashtemp = 17;
                 hashtemp = hashtemp * 23 + this.BornTime.GetHashCode();
-                hashtemp = hashtemp * 23 + this.Data.GetHashCode();
+                hashtemp = hashtemp * 23 + (this.Data?.GetHashCode() ?? 0);
                 hashtemp = hashtemp * 23 + this.Mark.GetHashCode();
                 hashtemp = hashtemp * 23 + this.SeqId.GetHashCode();
 
@@ -47,7 +47,7 @@ namespace Norvilin.Robobase
                 return false;
             }
 
-            if (!this.Data.Equals(other.Data))
+            if (!Equals(this.Data, other.Data))
             {
                 return false;
             }

@@ -5,9 +5,9 @@ public static bool UseSimulateTime=false;
 public static long GetRealTimeInMilliSeconds() => (long)(DateTime.UtcNow-Epoch).TotalMilliseconds;
 public static long GetTimeInMilliSeconds() { if(UseSimulateTime) return GetSimulateTimeInMilliSeconds(); return GetRealTimeInMilliSeconds(); }
 public static long GetSimulateTimeInMilliSeconds() => (long)(_lastSimulatedTime+(GetRealTimeInMilliSeconds()-_lastRealTime)*_simulateSpeed);
-public static void HighPrecisionRealTimeDelay(Stopwatch stopwatch, TimeSpan delay) { stopwatch.Restart(); while(stopwatch.ElapsedTicks<delay.Ticks) Thread.SpinWait(1); }
-public static async Task Delay(TimeSpan delay) { if(UseSimulateTime) { while(_simulateSpeed==0) { await Task.Delay(1000); return; } await Task.Delay(TimeSpan.FromTicks((long)(delay.Ticks/_simulateSpeed))); } else await Task.Delay(delay); }
-public static async Task HighPrecisionDelay(Stopwatch stopwatch, TimeSpan delay) { TimeSpan d; if(UseSimulateTime) { while(_simulateSpeed==0) { await Task.Delay(1000); return; } d=TimeSpan.FromTicks((long)(delay.Ticks/_simulateSpeed)); } else d=delay; HighPrecisionRealTimeDelay(stopwatch,d); }
+public static void HighPrecisionRealTimeDelay(Stopwatch stopwatch, TimeSpan delay) { stopwatch.Restart(); while(stopwatch.Elapsed.Ticks<delay.Ticks) Thread.SpinWait(1); }
+public static async Task Delay(TimeSpan delay) { if(UseSimulateTime) { while(_simulateSpeed==0) { await Task.Delay(1000); } await Task.Delay(TimeSpan.FromTicks((long)(delay.Ticks/_simulateSpeed))); } else await Task.Delay(delay); }
+public static async Task HighPrecisionDelay(Stopwatch stopwatch, TimeSpan delay) { TimeSpan d; if(UseSimulateTime) { while(_simulateSpeed==0) { await Task.Delay(1000); } d=TimeSpan.FromTicks((long)(delay.Ticks/_simulateSpeed)); } else d=delay; HighPrecisionRealTimeDelay(stopwatch,d); }
 public static Task<bool> WaitAsync(TimeSpan time, CancellationToken token) { return TimerSchedule.GetInstance().Add(time,token).Task; }
 public class TimerSchedule:IDisposable {
 private static TimerSchedule _instance; private readonly Thread _loopThread; private bool _running=true; private readonly SortedSet<TimerItem> _timerList; private static long _sequence;

@@ -49,6 +49,16 @@ namespace Norvilin.Robobase.Tests
             await a.Input.TestWriteAsync(StampFactory.Make(2));
             Assert.Equal(new[] { 4, 8 }, new[] { await Wait.Next(b.Output), await Wait.Next(b.Output) });
 
+            var loop = a.GetTaskLoop();
+            Assert.False(loop.Wait(100));
+            a.Pause();
+            await Wait.Until(() => a.Status == ComponentStatus.Pause);
+            a.Enable = false;
+            a.Enable = true;
+            Assert.True(loop.Wait(5000));
+            await a.Input.TestWriteAsync(StampFactory.Make(3));
+            Assert.Equal(12, await Wait.Next(b.Output));
+
             Assert.True(BasePort.Disconnect(a.Output, b.Input));
             await a.Input.TestWriteAsync(StampFactory.Make(5));
             await Wait.Nothing(b.Output);
@@ -95,6 +105,10 @@ namespace Norvilin.Robobase.Tests
             Assert.Null(component.GetProperty("Speed"));
             Assert.Equal("how fast", component.GetPropertyDescription("Speed"));
             Assert.Equal(new[] { "Rate" }, component.GetPropertyNames());
+            component.SetProperty("Other", 1);
+            Assert.False(component.RenameProperty("Rate", "Other"));
+            Assert.Equal(2, component.GetProperty("Rate"));
+            Assert.True(component.RemoveProperty("Other"));
             Assert.True(component.RemoveProperty("Rate"));
             Assert.False(component.RemoveProperty("Rate"));
             Assert.False(component.IsPropertyExist("Rate"));

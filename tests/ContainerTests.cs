@@ -120,6 +120,10 @@ namespace Norvilin.Robobase.Tests
             Assert.True(ofContainer.RenameProperty("Speed", "Rate"));
             Assert.Equal(new[] { "Rate" }, ofContainer.GetPropertyNames());
             Assert.Equal(2.5, ofContainer.SerializeProperties["Rate"]);
+            ofContainer.SetProperty("Other", 1);
+            Assert.False(ofContainer.RenameProperty("Rate", "Other"));
+            Assert.Equal(2.5, await container.GetProperty("Rate"));
+            Assert.True(ofContainer.RemoveProperty("Other"));
             Assert.True(ofContainer.RemoveProperty("Rate"));
             Assert.False(ofContainer.IsPropertyExist("Rate"));
 

@@ -50,6 +50,11 @@ namespace Norvilin.Robobase.Tests
                 watch.Restart();
                 await Time.Delay(TimeSpan.FromMilliseconds(600));
                 Assert.InRange(watch.ElapsedMilliseconds, 250, 590);
+                Time.SimulateSpeed = 0;
+                var paused = Task.WhenAll(Time.Delay(TimeSpan.FromMilliseconds(100)), Time.HighPrecisionDelay(new Stopwatch(), TimeSpan.FromMilliseconds(100)));
+                Assert.False(paused.Wait(1300));
+                Time.SimulateSpeed = 1;
+                Assert.True(paused.Wait(3000));
             }
             finally
             {
