@@ -297,7 +297,7 @@ namespace Norvilin.Robobase
                     try
                     {
                         DirectoryInfo protectedDirInfo = new DirectoryInfo(protectedDir);
-                        if (string.Equals(protectedDirInfo.FullName, checkDir.FullName, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(protectedDirInfo.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), checkDir.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                         {
                             return true;
                         }

@@ -182,12 +182,12 @@ namespace Norvilin.Robobase
 
         public static int RandomSign()
         {
-            return new Random().Next(2) != 0 ? -1 : 1;
+            return rnd.Next(2) != 0 ? -1 : 1;
         }
 
         public static double DirectionLerp(double angle1, double angle2, double t)
         {
-            var delta = DirectionDelta(angle1, angle2);
+            var delta = NormalizeRadian(DirectionDelta(angle1, angle2));
             return NormalizeRadian(angle1 + delta * t);
         }
 
@@ -377,7 +377,7 @@ namespace Norvilin.Robobase
             {
                 // a or b is zero or both are extremely close to it
                 // relative error is less meaningful here
-                return diff < (epsilon * double.Epsilon);
+                return diff < epsilon;
             }
 
             var relativeError = diff / (absA + absB);

@@ -223,7 +223,7 @@ namespace Norvilin.Robobase
         {
             if (obj is Pose3D pose)
             {
-                return Vector3.Distance(Position, pose.Position) <= PoseEpsilon && Quaternion.Dot(Orientation, pose.Orientation) >= 1 - QuaternionEpsilon;
+                return Vector3.Distance(Position, pose.Position) <= PoseEpsilon && Math.Abs(Quaternion.Dot(Orientation, pose.Orientation)) >= 1 - QuaternionEpsilon;
             }
             return false;
         }

@@ -30,6 +30,8 @@ namespace Norvilin.Robobase.Tests
             Near(-HalfPi, new Pose2D(0, 0, 3 * HalfPi).Direction);
             Assert.Equal(new Pose2D(1, 0, Math.PI / 4), Pose2D.Lerp(Pose2D.Zero, new Pose2D(2, 0, HalfPi), 0.5f));
             Assert.Equal(new Pose2D(1, 0, Math.PI / 4), Pose2D.Slerp(Pose2D.Zero, new Pose2D(2, 0, HalfPi), 0.5f));
+            Near(Math.PI, Math.Abs(MathExtend.DirectionLerp(3.1, -3.1, 0.5)));
+            Assert.True(MathExtend.NearlyEqual(0, 1e-9, 1e-6));
             Near(5, new Pose2D(3, 4, 0).DistanceTo(Pose2D.Zero));
             Near(-HalfPi, new Pose2D(0, 0, Math.PI).DirectionAngleTo(new Pose2D(0, 0, HalfPi)));
             Near(-2, Pose2D.CrossProduct(new Pose2D(1, 0, 0), new Pose2D(0, -2, 0)));

@@ -102,6 +102,7 @@ namespace Norvilin.Robobase.Tests
             Assert.Equal(new[] { Path.Combine(root, "a", "b") }, Kits.ReverseFindDir(deep, "b"));
             Assert.False(Kits.IsProtectedDirectory(root));
             Assert.True(Kits.IsProtectedDirectory("/usr"));
+            Assert.True(Kits.IsProtectedDirectory("/usr/"));
             Assert.True(Kits.IsProtectedDirectory(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)));
             Assert.True(Kits.SafeRemoveDir(root));
             Assert.False(Directory.Exists(root));

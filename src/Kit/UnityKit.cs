@@ -148,8 +148,8 @@ namespace Norvilin.Robobase.Kit {
         public static bool CopyStreamingAssetToPersistentPath(string fileRelativePath, out string sourceFile, out string destFile) {
             // The out parameters are assigned before any check, so callers receive both paths even
             // when the method returns false.
-            sourceFile = Path.Combine(StreamingAssetsPath, fileRelativePath);
-            destFile = Path.Combine(PersistentDataPath, fileRelativePath);
+            sourceFile = StreamingAssetsPath == null ? null : Path.Combine(StreamingAssetsPath, fileRelativePath);
+            destFile = PersistentDataPath == null ? null : Path.Combine(PersistentDataPath, fileRelativePath);
 
             // 如果获取不到 UnityWebRequest 类型，则说明当前没有 UnityWebRequest 模块，无法进行拷贝操作
             if (UnityWebRequestType == null) {
@@ -191,6 +191,8 @@ namespace Norvilin.Robobase.Kit {
             // Only a result equal to Result.Success returns true. Any other value, or a missing
             // result property, returns false.
             object uwrResult = UnityWebRequestType.GetProperty("result")?.GetValue(sourceUwr);
+            (destDhf as IDisposable)?.Dispose();
+            (sourceUwr as IDisposable)?.Dispose();
             return uwrResult != null && uwrResult.Equals(Enum.Parse(ResultType, "Success"));
         }
 
