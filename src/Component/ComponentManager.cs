@@ -35,7 +35,6 @@ namespace Norvilin.Robobase.Component
     private readonly Dictionary<string, BaseComponent> _playedComponents = new Dictionary<string, BaseComponent>();
     private readonly Dictionary<PortInfo, (BasePort, BasePort)> _recordPorts = new Dictionary<PortInfo, (BasePort, BasePort)>();
     private readonly Dictionary<PortInfo, BasePort> _playPorts = new Dictionary<PortInfo, BasePort>();
-    private readonly Dictionary<Task, PortInfo> _waitToReadTasks = new Dictionary<Task, PortInfo>();
 
     private CancellationTokenSource _recordCts = new CancellationTokenSource();
     private Task _recordTask;
