@@ -309,7 +309,7 @@ namespace Norvilin.Robobase
             RegisterOutputPort(outputPorts);
         }
 
-        [Obsolete($"此方法不能严格保证已经进入ExecuteAsync并处于InPort异步读取阻塞await，仅表示Enable后初始化过程完成")]
+        [Obsolete("此方法不能严格保证已经进入ExecuteAsync并处于InPort异步读取阻塞await，仅表示Enable后初始化过程完成")]
         public async Task<bool> WaitEnable(int timeOutMillisecond = 1000)
         {
             var timeout = timeOutMillisecond;
@@ -623,38 +623,38 @@ namespace Norvilin.Robobase
         public string ToStatusStringShort()
         {
             var sb = new StringBuilder();
-            sb.Append(Kits.ConcatenateAndAlignStrings(GetType().Name, Kits.TruncateAndPadString(Id, 10), 20) ?? "");
-            sb.Append(new string(' ', 2) ?? "");
+            sb.Append(Kits.ConcatenateAndAlignStrings(GetType().Name, Kits.TruncateAndPadString(Id, 10), 20));
+            sb.Append(new string(' ', 2));
             sb.Append($@"Enable:{_enable}");
-            sb.Append(new string(' ', 2) ?? "");
+            sb.Append(new string(' ', 2));
             sb.Append(($@"ExecuteCount:{ExecuteCount}"));
-            sb.Append(new string(' ', 2) ?? "");
+            sb.Append(new string(' ', 2));
             return sb.ToString();
         }
 
         public string ToStatusString()
         {
             var sb = new StringBuilder();
-            sb.Append(new string(' ', 4) ?? "");
+            sb.Append(new string(' ', 4));
             sb.Append(GetType().Name + "\r\n");
-            sb.Append(new string(' ', 8) ?? "");
+            sb.Append(new string(' ', 8));
             sb.Append($@"CPUCost:{(100*CpuCost):F2}%" + "\r\n");
             
-            sb.Append(new string(' ', 8) ?? "");
+            sb.Append(new string(' ', 8));
             sb.Append("ID:" + Id + "\r\n");
-            sb.Append(new string(' ', 8) ?? "");
+            sb.Append(new string(' ', 8));
             sb.Append($@"Enable:{_enable}" + "\r\n");
-            sb.Append(new string(' ', 8) ?? "");
+            sb.Append(new string(' ', 8));
             sb.Append($@"ExecuteCount:{ExecuteCount}" + "\r\n");
             foreach (var port in _inputPorts)
             {
-                sb.Append(new string(' ', 8) ?? "");
+                sb.Append(new string(' ', 8));
                 sb.Append($@"InputPort:{port.Id} {port.dataStatus} " + "\r\n");
             }
 
             foreach (var port in _outputPorts)
             {
-                sb.Append(new string(' ', 8) ?? "");
+                sb.Append(new string(' ', 8));
                 sb.Append($@"OutputPort:{port.Id} {port.dataStatus} " + "\r\n");
             }
 
@@ -743,7 +743,7 @@ namespace Norvilin.Robobase
                     port.Name = field.Name;
                 }
 
-                method.Invoke(this, new System.Object[] {arrayInputPort});
+                method.Invoke(this, new object[] {arrayInputPort});
             }
         }
 
@@ -802,17 +802,15 @@ namespace Norvilin.Robobase
 
         public static Description GetPortDescription(BaseComponent baseComponent, BasePort port)
         {
-            foreach (var subMemberOne in baseComponent.GetType()
+            foreach (var field in baseComponent.GetType()
                 .GetFields())
             {
-                if (subMemberOne.GetValue(baseComponent) == port)
+                if (field.GetValue(baseComponent) == port)
                 {
+                    foreach (Description customAttribute in
+                        field.GetCustomAttributes(typeof(Description), false))
                     {
-                        foreach (Description customAttribute in
-                            subMemberOne.GetCustomAttributes(typeof(Description), false))
-                        {
-                            return customAttribute;
-                        }
+                        return customAttribute;
                     }
                 }
             }

@@ -76,25 +76,25 @@ namespace Norvilin.Robobase
         }
         public async Task TestWriteAsync<T>(string componentId, string inputId, T data)
         {
-            var port = (InputPort<Stamp<T>>)(object)GetPortOfComponent(componentId, inputId);
+            var port = (InputPort<Stamp<T>>)GetPortOfComponent(componentId, inputId);
 
              await port.TestWriteAsync(StampFactory.Make(data));
         }
 
         public async Task TestWriteAsyncWithMark<T>(string componentId, string inputId, T data, int mark)
         {
-            var port = (InputPort<Stamp<T>>)(object)GetPortOfComponent(componentId, inputId);
+            var port = (InputPort<Stamp<T>>)GetPortOfComponent(componentId, inputId);
             await port.TestWriteAsync(StampFactory.MakeWithMark(data, mark));
         }
 
         public ValueTask<Stamp<T>> TestReadAsync<T>(string componentId, string outputId, CancellationToken cts)
         {
-            return ((OutputPort<Stamp<T>>)(object)GetPortOfComponent(componentId, outputId)).TestReadAsync(cts);
+            return ((OutputPort<Stamp<T>>)GetPortOfComponent(componentId, outputId)).TestReadAsync(cts);
         }
 
         public ValueTask<Stamp<T>> TestReadAsyncWithMark<T>(string componentId, string outputId, int mark, CancellationToken cts)
         {
-            return ((OutputPort<Stamp<T>>)(object)GetPortOfComponent(componentId, outputId)).TestReadWithMarkAsync(mark, cts);
+            return ((OutputPort<Stamp<T>>)GetPortOfComponent(componentId, outputId)).TestReadWithMarkAsync(mark, cts);
         }
 
         public Task<Dictionary<string, object>> GetPortProperties(string componentId, string portId)
@@ -271,7 +271,7 @@ namespace Norvilin.Robobase
                 }
                 catch (Exception e)
                 {
-                    Log(this.GetType(), $"Container", LogLevel.Error, "SaveFailed " + e.Message);
+                    Log(this.GetType(), "Container", LogLevel.Error, "SaveFailed " + e.Message);
                     if (file != null)
                         file.Close();
                     return Task.FromResult(false);
@@ -365,12 +365,10 @@ namespace Norvilin.Robobase
 
         public Task<bool> IsContainerProperty(string keyString)
         {
-            string connectKeyStr = string.Empty;
             Regex regexComponent = new Regex(@"\{(.*?)\}");
-            Match match1 = regexComponent.Match(keyString);
-            if (match1.Success)
+            Match match = regexComponent.Match(keyString);
+            if (match.Success)
             {
-                connectKeyStr = match1.Groups[1].Value;
                 return Task.FromResult(true);
             }
             else return Task.FromResult(false);
@@ -378,12 +376,11 @@ namespace Norvilin.Robobase
 
         public Task<string> GetContainerPropertyName(string keyString)
         {
-            string connectKeyStr = string.Empty;
             Regex regexComponent = new Regex(@"\{(.*?)\}");
-            Match match1 = regexComponent.Match(keyString);
-            if (match1.Success)
+            Match match = regexComponent.Match(keyString);
+            if (match.Success)
             {
-                return Task.FromResult(match1.Groups[1].Value);
+                return Task.FromResult(match.Groups[1].Value);
             }
             else return Task.FromResult((string)null);
         }
@@ -430,7 +427,7 @@ namespace Norvilin.Robobase
                     if (simuCounter + counter > 1 || hardCounter + counter > 1 || counter > 1)
                     {
                         string msg = $"Component:{component.GetType()}/{component.Id} InputPort:{inputPort.GetType()}/{inputPort.Id} connected multiply components with same attribute";
-                        Log(this.GetType(), "", LogLevel.Error, msg ?? "");
+                        Log(this.GetType(), "", LogLevel.Error, msg);
                         ret = false;
 
                     }
@@ -817,7 +814,7 @@ namespace Norvilin.Robobase
                         
                         Log(GetType(), "", LogLevel.Trace, $"procssCputCost:{ProcessCpuCost * 100:0.00}% totalCpuCost:{sum * 100:0.00}% diff:{Math.Abs(ProcessCpuCost - sum) * 100:0.00}%" );
 
-                        await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(1));
+                        await Task.Delay(TimeSpan.FromSeconds(1));
                     }
                 });
             }
@@ -829,7 +826,7 @@ namespace Norvilin.Robobase
             
 
             
-            return System.Threading.Tasks.Task.FromResult(true);
+            return Task.FromResult(true);
         }
 
 

@@ -22,8 +22,7 @@ namespace Norvilin.Robobase
         public static dynamic MakeByType(object data, Type type)
         {
             var cData = Convert.ChangeType(data, type);
-            dynamic res = Make((dynamic) cData);
-            return res;
+            return Make((dynamic) cData);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Reflection;
 using Norvilin.Robobase.Kit;
 using NLog;
 using NLog.Config;
-using NLog.Layouts;
 
 namespace Norvilin.Robobase
 {
@@ -39,12 +38,12 @@ namespace Norvilin.Robobase
             if (UnityKit.IsUnityAndroid || OSKit.IsAndroid)
             {
                 LogManager.Configuration.Variables["logDirectory"] =
-                    (Layout) Kits.GetAppDataFullPath("logs"); //nlog的dll无法直接拖进unity,所以fileName与directory方式未选择
+                    Kits.GetAppDataFullPath("logs"); //nlog的dll无法直接拖进unity,所以fileName与directory方式未选择
             }
             else
             {
                 LogManager.Configuration.Variables["logDirectory"] =
-                    (Layout) Kits.GetAppDataFullPath("Logs"); //nlog的dll无法直接拖进unity,所以fileName与directory方式未选择
+                    Kits.GetAppDataFullPath("Logs"); //nlog的dll无法直接拖进unity,所以fileName与directory方式未选择
             }
 
             Nlogger = LogManager.GetCurrentClassLogger();

@@ -186,7 +186,7 @@ namespace Norvilin.Robobase.Component
         {
           if (component.Id == info.ComponentId)
           {
-            var port = (BasePort)component.OutputPorts.FirstOrDefault(outputPort => outputPort.Name == info.Name);
+            var port = component.OutputPorts.FirstOrDefault(outputPort => outputPort.Name == info.Name);
             if (port == null)
             {
               TestKit.Logger.Error($"RecordPort=>Component {component.Id} has no port named {info.Name}");
@@ -294,7 +294,7 @@ namespace Norvilin.Robobase.Component
 
       if (speed == 0)
       {
-        TestKit.Logger.Error($"play speed can not be 0");
+        TestKit.Logger.Error("play speed can not be 0");
         _isPlaying = false;
         return;
       }
@@ -409,7 +409,7 @@ namespace Norvilin.Robobase.Component
         {
           if (component.Id == info.ComponentId)
           {
-            var port = (BasePort)component.OutputPorts.FirstOrDefault(outputPort => outputPort.Name == info.Name);
+            var port = component.OutputPorts.FirstOrDefault(outputPort => outputPort.Name == info.Name);
             if (port == null)
             {
               TestKit.Logger.Error($"Component {component.Id} has no port named {info.Name}");
