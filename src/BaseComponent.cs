@@ -164,17 +164,17 @@ namespace Norvilin.Robobase
 
         private void InternalEnable()
         {
-            var invaliCon = InvalidateConstraints();
-            if (invaliCon.Count > 0)
+            var invalidConstraints = InvalidateConstraints();
+            if (invalidConstraints.Count > 0)
             {
-                var sb = $"Invalidate Constraints {invaliCon.Count}:";
-                foreach (var constraint in invaliCon)
+                var message = $"Invalidate Constraints {invalidConstraints.Count}:";
+                foreach (var constraint in invalidConstraints)
                 {
-                    sb += " " + constraint.PropertyName;
+                    message += " " + constraint.PropertyName;
                 }
-                Logger?.Error(sb);
+                Logger?.Error(message);
 
-                throw new ConstraintException(sb);
+                throw new ConstraintException(message);
             }
 
             InitCancellationTokenSource();
@@ -445,12 +445,12 @@ namespace Norvilin.Robobase
             if (cpuUsage.HasValue == true)
             {
                 var nowCostMicroSeconds = cpuUsage.Value.TotalMicroSeconds;
-                var micoSeconds = nowCostMicroSeconds - cpuCostMicroSeconds;
+                var costMicroSeconds = nowCostMicroSeconds - cpuCostMicroSeconds;
                 var currentTime = Time.GetRealTimeInMilliSeconds();
                 var realMilliseconds = currentTime - monitorUpdateTime;
                 monitorUpdateTime = currentTime;
                 cpuCostMicroSeconds = nowCostMicroSeconds;
-                CpuCost = (float)micoSeconds / 1000 / (float)realMilliseconds;
+                CpuCost = (float)costMicroSeconds / 1000 / (float)realMilliseconds;
             }
             
         }
@@ -727,16 +727,16 @@ namespace Norvilin.Robobase
                 ).GroupBy(field => { return field.FieldType.GetGenericArguments()[0].GetGenericArguments()[0]; }
                 ).ToList();
 
-            foreach (var type in groups)
+            foreach (var group in groups)
             {
-                var genericType = type.Key;
+                var genericType = group.Key;
                 var method = GetType().GetMethod("RegisterInputPort", BindingFlags.Instance | BindingFlags.NonPublic)
                     .MakeGenericMethod(genericType);
                 var arrayInputPort = Array.CreateInstance(method.GetParameters()[0].ParameterType.GetElementType(),
-                    type.Count());
+                    group.Count());
 
                 var index = 0;
-                foreach (var field in type)
+                foreach (var field in group)
                 {
                     var port = (BasePort) field.GetValue(this);
                     arrayInputPort.SetValue(port, index++);
@@ -758,17 +758,17 @@ namespace Norvilin.Robobase
                 ).GroupBy(field => { return field.FieldType.GetGenericArguments()[0].GetGenericArguments()[0]; }
                 ).ToList();
 
-            foreach (var type in groups)
+            foreach (var group in groups)
             {
-                if (type.First().Name == "OutputEvent") continue;
-                var genericType = type.Key;
+                if (group.First().Name == "OutputEvent") continue;
+                var genericType = group.Key;
                 var method = GetType().GetMethod("RegisterOutputPort", BindingFlags.Instance | BindingFlags.NonPublic)
                     .MakeGenericMethod(genericType);
                 var arrayOutputPorts = Array.CreateInstance(method.GetParameters()[0].ParameterType.GetElementType(),
-                    type.Count());
+                    group.Count());
 
                 var index = 0;
-                foreach (var field in type)
+                foreach (var field in group)
                 {
                     var port = (BasePort) field.GetValue(this);
                     arrayOutputPorts.SetValue(port, index++);

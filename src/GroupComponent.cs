@@ -169,16 +169,16 @@ namespace Norvilin.Robobase
         /// <returns>输入或输出端口.</returns>
         public BasePort GetPort(string Id)
         {
-            var iPort = this.GetInputPort(Id);
-            if (iPort != null)
+            var port = this.GetInputPort(Id);
+            if (port != null)
             {
-                return iPort;
+                return port;
             }
 
-            iPort = this.GetOutputPort(Id);
-            if (iPort != null)
+            port = this.GetOutputPort(Id);
+            if (port != null)
             {
-                return iPort;
+                return port;
             }
 
             return null;
@@ -303,10 +303,10 @@ namespace Norvilin.Robobase
             return true;
         }
 
-        private void UpdateReferenceProperty(IProperty compoment)
+        private void UpdateReferenceProperty(IProperty component)
         {
-            compoment.ClearReferenceProperty();
-            foreach (var item in compoment.SerializeProperties)
+            component.ClearReferenceProperty();
+            foreach (var item in component.SerializeProperties)
             {
                 if (item.Value is string value)
                 {
@@ -315,7 +315,7 @@ namespace Norvilin.Robobase
                         var propertyName = value.Substring(1, value.Length - 2);
                         if (this.IsPropertyExist(propertyName))
                         {
-                            compoment.AddReferenceValue(value, this.GetProperty(propertyName));
+                            component.AddReferenceValue(value, this.GetProperty(propertyName));
                         }
                     }
                 }

@@ -831,7 +831,7 @@ namespace Norvilin.Robobase
 
 
         long _processCpuCostMicroSeconds = 0;
-        long _processCputCostUpdateTime = 0;
+        long _processCpuCostUpdateTime = 0;
         public float ProcessCpuCost = 0;
         void UpdateProcessCpuCost()
         {
@@ -841,12 +841,12 @@ namespace Norvilin.Robobase
                 var curUs = cost.Value.TotalMicroSeconds;
                 var diffUs = curUs - _processCpuCostMicroSeconds;
                 var curTs = Time.GetRealTimeInMilliSeconds();
-                var diffTs = curTs - _processCputCostUpdateTime;
+                var diffTs = curTs - _processCpuCostUpdateTime;
                 if (diffTs < 1)
                 {
                     return;
                 }
-                _processCputCostUpdateTime = curTs;
+                _processCpuCostUpdateTime = curTs;
                 _processCpuCostMicroSeconds = curUs;
                 ProcessCpuCost = (diffUs / 1000f)/diffTs;
             }

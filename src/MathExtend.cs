@@ -139,17 +139,17 @@ namespace Norvilin.Robobase
         {
             // Roll first, about axis the object is facing, then
             // pitch upward, then yaw to face into the new heading
-            var cyaw = yaw * 0.5;
-            var c2 = Math.Sin((float) cyaw);
-            var c1 = Math.Cos((float) cyaw);
+            var halfYaw = yaw * 0.5;
+            var c2 = Math.Sin((float) halfYaw);
+            var c1 = Math.Cos((float) halfYaw);
 
-            var groll = roll * 0.5;
-            var b2 = Math.Sin((float) groll);
-            var b1 = Math.Cos((float) groll);
+            var halfRoll = roll * 0.5;
+            var b2 = Math.Sin((float) halfRoll);
+            var b1 = Math.Cos((float) halfRoll);
 
-            var gpitch = pitch * 0.5f;
-            var a2 = Math.Sin((float) gpitch);
-            var a1 = Math.Cos((float) gpitch);
+            var halfPitch = pitch * 0.5f;
+            var a2 = Math.Sin((float) halfPitch);
+            var a1 = Math.Cos((float) halfPitch);
 
 
             Quaternion q;

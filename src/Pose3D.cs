@@ -87,8 +87,8 @@ namespace Norvilin.Robobase
 
         public Pose3D RotateByZ(double angle)
         {
-            Quaternion orientation2 = MathExtend.CreateQuaternionFromAxisAngle(Vector3.UnitZ, angle);
-            return new Pose3D(Position, Orientation * orientation2);
+            Quaternion rotation = MathExtend.CreateQuaternionFromAxisAngle(Vector3.UnitZ, angle);
+            return new Pose3D(Position, Orientation * rotation);
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace Norvilin.Robobase.Component
 
     private bool _isPlaying;
 
-    private bool _IsRpcServiceStarted;
+    private bool _isRpcServiceStarted;
 
     public void SetCurrentFrameChanged(Action<SummeryFrame> action)
     {
@@ -85,7 +85,7 @@ namespace Norvilin.Robobase.Component
           }
           await Task.Delay(TimeSpan.FromSeconds(2));
         }
-        while (_IsRpcServiceStarted);
+        while (_isRpcServiceStarted);
       });
 
       _tcpServer = new TcpListener(IPAddress.Any, RpcPort);
@@ -104,12 +104,12 @@ namespace Norvilin.Robobase.Component
       _client = new Client("tcp4://127.0.0.1:8299");
       _prosumer = new Prosumer(_client, "Service");
       TestKit.Logger.Trace("RpcService started");
-      _IsRpcServiceStarted = true;
+      _isRpcServiceStarted = true;
     }
 
     public void StopRpcService()
     {
-      _IsRpcServiceStarted = false;
+      _isRpcServiceStarted = false;
       _tcpServer.Stop();
     }
 
@@ -358,7 +358,7 @@ namespace Norvilin.Robobase.Component
               _currentFrameChanged(summeryFrame);
             }
 
-            if (_IsRpcServiceStarted)
+            if (_isRpcServiceStarted)
             {
               _prosumer.Push(summeryFrame, "CurrentSummeryFrame");
             }
@@ -466,7 +466,7 @@ namespace Norvilin.Robobase.Component
         }
       }
 
-      if (_IsRpcServiceStarted)
+      if (_isRpcServiceStarted)
       {
         var buff = BinrarySerializeObject(_summeryFrames);
         _prosumer.Push(buff, "SummeryFrames");

@@ -239,21 +239,21 @@ namespace Norvilin.Robobase.Kit {
             new Lazy<string>(() => $"jar:file://{ApkInstallPath}!/assets/");
         
         /// <summary>
-        /// 获取 AssertManager。
+        /// 获取 AssetManager。
         /// </summary>
         private static object Assets => AssetsLazy.Value;
 
         private static readonly Lazy<object> AssetsLazy = new Lazy<object>(() => GetContextProperty("Assets"));
 
         /// <summary>
-        /// 获取 AssertManager.List 方法。
+        /// 获取 AssetManager.List 方法。
         /// </summary>
-        private static MethodInfo AssertsListMethod => AssertsListMethodLazy.Value;
+        private static MethodInfo AssetsListMethod => AssetsListMethodLazy.Value;
 
         /// <summary>
         /// The parameter-type array selects the List(string) overload.
         /// </summary>
-        private static readonly Lazy<MethodInfo> AssertsListMethodLazy =
+        private static readonly Lazy<MethodInfo> AssetsListMethodLazy =
             new Lazy<MethodInfo>(() => AssetManagerType.GetMethod("List", new[] {typeof(string)}));
 
         /// <summary>
@@ -261,10 +261,10 @@ namespace Norvilin.Robobase.Kit {
         /// </summary>
         /// <param name="path">路径。</param>
         /// <returns>资产列表。</returns>
-        private static string[] ListAsserts(string path) {
+        private static string[] ListAssets(string path) {
             // Any result that is not a string[], including null, becomes an empty array, which
-            // IsAssertFolder reads as not a folder.
-            if (AssertsListMethod.Invoke(Assets, new object[] {path}) is string[] result) {
+            // IsAssetFolder reads as not a folder.
+            if (AssetsListMethod.Invoke(Assets, new object[] {path}) is string[] result) {
                 return result;
             }
 
@@ -272,11 +272,11 @@ namespace Norvilin.Robobase.Kit {
         }
 
         /// <summary>
-        /// 获取 AssertManager.Open 方法。
+        /// 获取 AssetManager.Open 方法。
         /// </summary>
-        private static MethodInfo AssertsOpenMethod => AssertsOpenMethodLazy.Value;
+        private static MethodInfo AssetsOpenMethod => AssetsOpenMethodLazy.Value;
 
-        private static readonly Lazy<MethodInfo> AssertsOpenMethodLazy =
+        private static readonly Lazy<MethodInfo> AssetsOpenMethodLazy =
             new Lazy<MethodInfo>(() => AssetManagerType.GetMethod("Open", new[] {typeof(string)}));
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace Norvilin.Robobase.Kit {
         public static Stream OpenAsset(string fileName) {
             // A null or non-Stream result becomes Stream.Null, so copying it writes an empty file
             // instead of failing.
-            if (AssertsOpenMethod.Invoke(Assets, new object[] {fileName}) is Stream result) {
+            if (AssetsOpenMethod.Invoke(Assets, new object[] {fileName}) is Stream result) {
                 return result;
             }
 
@@ -299,12 +299,12 @@ namespace Norvilin.Robobase.Kit {
         /// </summary>
         /// <param name="assetPath">要判断的路径。</param>
         /// <returns>是否是文件夹。</returns>
-        private static bool IsAssertFolder(string assetPath) {
+        private static bool IsAssetFolder(string assetPath) {
             // A path counts as a folder only when List returns at least one entry. An empty asset
             // folder, or any path that makes List throw, is therefore handled as a file by
             // CopyAssert.
             try {
-                string[] subAssetPaths = ListAsserts(assetPath);
+                string[] subAssetPaths = ListAssets(assetPath);
                 return subAssetPaths.Length > 0;
             } catch {
                 return false;
@@ -335,10 +335,10 @@ namespace Norvilin.Robobase.Kit {
         /// </param>
         public static void CopyAssert(string assetPath, string destPath, bool isOverwrite = true) {
             //如果是文件夹，则递归遍历并拷贝
-            if (IsAssertFolder(assetPath)) {
+            if (IsAssetFolder(assetPath)) {
                 // Each listed entry is a bare name, so it is joined onto both the asset path and
                 // the destination path before recursing one level deeper.
-                string[] subAssetPaths = ListAsserts(assetPath);
+                string[] subAssetPaths = ListAssets(assetPath);
                 foreach (var subAssetName in subAssetPaths) {
                     // 路径分隔符在 Windows 上的结果是 '\'，但是其他平台上是 '/'。
                     // 而 Asserts 路径只会使用 '/' 作为分隔符。
