@@ -195,7 +195,7 @@ namespace Norvilin.Robobase
         {
             var shape = new Pose3D[pointCount];
 
-            var constAngle = (float) (Math.PI * 2 / pointCount);
+            var constAngle = (float) (PIx2 / pointCount);
 
             var pitch = 0f;
             var roll = 0f;

@@ -154,7 +154,7 @@ namespace Norvilin.Robobase
         public static Vector3 RandomPointInsideSphere(Vector3 center, double radius)
         {
             // 生成球面上的随机点
-            double theta = 2.0 * Math.PI * random.NextDouble();
+            double theta = MathExtend.PIx2 * random.NextDouble();
             double phi = Math.Acos(2.0 * random.NextDouble() - 1.0);
             // 生成随机半径
             double r = Math.Pow(random.NextDouble(), 1.0 / 3.0) * radius;

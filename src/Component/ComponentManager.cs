@@ -101,7 +101,7 @@ namespace Norvilin.Robobase.Component
       _rpcService.AddMethod("StopPlay", this);
       _rpcService.AddMethod("GetTypeTest", this);
 
-      _client = new Client("tcp4://127.0.0.1:8299");
+      _client = new Client($"tcp4://127.0.0.1:{RpcPort}");
       _prosumer = new Prosumer(_client, "Service");
       TestKit.Logger.Trace("RpcService started");
       _isRpcServiceStarted = true;

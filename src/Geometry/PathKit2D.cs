@@ -56,8 +56,8 @@ namespace Norvilin.Robobase.Geometry
             var path = new List<Pose2D>();
 
             // 计算弧长和角度步长, 每一个点的角度 = 360 / pointCount
-            var arcLength = 2 * Math.PI * radius / pointCount;
-            var angleStep = 2 * Math.PI / pointCount * direction;
+            var arcLength = MathExtend.PIx2 * radius / pointCount;
+            var angleStep = MathExtend.PIx2 / pointCount * direction;
 
             Pose2D currentPose = initPose;
 
@@ -95,7 +95,7 @@ namespace Norvilin.Robobase.Geometry
         public static Pose2D[] GenerateCenterCirclePath(Pose2D center, float radius, int pointCount)
         {
             Pose2D[] path = new Pose2D[pointCount];
-            float angleStep = (float)(2 * Math.PI / pointCount);
+            float angleStep = (float)(MathExtend.PIx2 / pointCount);
             for (int i = 0; i < pointCount; i++)
             {
                 float angle = i * angleStep;

@@ -229,17 +229,17 @@ namespace Norvilin.Robobase.Geometry
                 return false;
             }
 
-            if (Math.Abs(this.Position.X - o.Position.X) > 0.001)
+            if (Math.Abs(this.Position.X - o.Position.X) > MathExtend.DistanceEpsilon)
             {
                 return false;
             }
 
-            if (Math.Abs(this.Position.Y - o.Position.Y) > 0.001)
+            if (Math.Abs(this.Position.Y - o.Position.Y) > MathExtend.DistanceEpsilon)
             {
                 return false;
             }
 
-            if (Math.Abs(DirectionAngle(this, o)) > 0.001)
+            if (Math.Abs(DirectionAngle(this, o)) > MathExtend.AngleEpsilon)
             {
                 return false;
             }

@@ -9,7 +9,7 @@ namespace Norvilin.Robobase.Tools.DataRender { [Serializable] public class DataR
     protected override void OnEnable()
     { _dataRenderInfo=(DataRenderInfo)GetProperty("Info"); var splitObj=GetProperty("Split"); if(splitObj!=null) splitObject=(bool)splitObj; _dataRenderInfo.DataType=typeof(Stamp<T>); _infoSerialized=Serializer.BinrarySerializeObject(_dataRenderInfo); _broadcastClient=new UdpClient(0); _dataClient=new UdpClient(0); _broadcastTimer=new Timer(BroadcastInfo,null,0,1000); }
     protected override void OnDisable()
-    { _broadcastTimer.Change(-1,-1); lock(_broadcastClient) _broadcastClient.Close(); _dataClient.Close(); }
+    { _broadcastTimer.Change(Timeout.Infinite,Timeout.Infinite); lock(_broadcastClient) _broadcastClient.Close(); _dataClient.Close(); }
     private void BroadcastInfo(object obj) { try { lock(_broadcastClient) _broadcastClient.SendAsync(_infoSerialized,_infoSerialized.Length,new IPEndPoint(DataRenderConfig.BroadcastAddress,InfoPort)); } catch(ObjectDisposedException) { } }
     public override async Task ExecuteAsync(CancellationToken token)
     { var stamped = await Input.ReadAsync(token); if(!splitObject){ var data=Serializer.BinrarySerializeObject(stamped); await _dataClient.SendAsync(data,data.Length,new IPEndPoint(DataRenderConfig.BroadcastAddress,_dataRenderInfo.DataPort)); return;} var packets=ObjectSpliter.Split(stamped); foreach(var p in packets){ var d=Serializer.BinrarySerializeObject(p); await _dataClient.SendAsync(d,d.Length,new IPEndPoint(DataRenderConfig.BroadcastAddress,_dataRenderInfo.DataPort)); } }
