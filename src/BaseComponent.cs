@@ -760,7 +760,6 @@ namespace Norvilin.Robobase
 
             foreach (var group in groups)
             {
-                if (group.First().Name == "OutputEvent") continue;
                 var genericType = group.Key;
                 var method = GetType().GetMethod("RegisterOutputPort", BindingFlags.Instance | BindingFlags.NonPublic)
                     .MakeGenericMethod(genericType);
