@@ -340,11 +340,12 @@ namespace Norvilin.Robobase.Component
               continue;
             }
             var now = Time.GetTimeInMilliSeconds();
+            var scaledTimeStamp = (long)(frame.TimeStamp / (double)speed);
             if (frame.FrameId == startFrameId)
             {
-              offsetTime = now - (long)(frame.TimeStamp / (double)speed);
+              offsetTime = now - scaledTimeStamp;
             }
-            long realWaitTime = ((long)(frame.TimeStamp / (double)speed) + offsetTime) - now;
+            long realWaitTime = (scaledTimeStamp + offsetTime) - now;
             if (speed != 0 && realWaitTime > 0)
             {
               await Task.Delay((int)realWaitTime, playCts.Token);
