@@ -289,6 +289,7 @@ namespace Norvilin.Robobase
 
             // 比较指定目录路径是否与受保护的目录路径相同
             DirectoryInfo checkDir = new DirectoryInfo(path);
+            var checkPath = checkDir.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             foreach (var protectedDir in protectedDirs)
             {
                 if (!string.IsNullOrEmpty(protectedDir))
@@ -297,7 +298,7 @@ namespace Norvilin.Robobase
                     try
                     {
                         DirectoryInfo protectedDirInfo = new DirectoryInfo(protectedDir);
-                        if (string.Equals(protectedDirInfo.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), checkDir.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(protectedDirInfo.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), checkPath, StringComparison.OrdinalIgnoreCase))
                         {
                             return true;
                         }
